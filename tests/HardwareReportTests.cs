@@ -21,20 +21,29 @@ public sealed class HardwareReportTests
     public void SharingNeedsTheDwordOne()
     {
         const string preferences = @"HKEY_CURRENT_USER\Software\Velbetec\CcXTU";
+        // The user's own choice is put back afterwards.
+        var saved = Registry.GetValue(preferences, "ShareHardwareOnUpdate", null);
         try
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Velbetec\CcXTU", false);
-            Assert.False(HardwareReport.SharingEnabled);
             Registry.SetValue(preferences, "ShareHardwareOnUpdate", "1");
             Assert.False(HardwareReport.SharingEnabled);
             Registry.SetValue(preferences, "ShareHardwareOnUpdate", 2);
             Assert.False(HardwareReport.SharingEnabled);
             Registry.SetValue(preferences, "ShareHardwareOnUpdate", 1);
             Assert.True(HardwareReport.SharingEnabled);
+            RemoveChoice();
+            Assert.False(HardwareReport.SharingEnabled);
         }
         finally
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Velbetec\CcXTU", false);
+            if (saved == null) RemoveChoice();
+            else Registry.SetValue(preferences, "ShareHardwareOnUpdate", saved);
         }
+    }
+
+    private static void RemoveChoice()
+    {
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Velbetec\CcXTU"))
+            key.DeleteValue("ShareHardwareOnUpdate", false);
     }
 }
