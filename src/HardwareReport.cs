@@ -154,9 +154,9 @@ internal static class OnlineUpdate {
                     if (FileHash(app.Location) != runningFileHash)
                         throw new IOException("磁盘上的程序已经更换，请重新打开。");
                     // Replace works because the staged file is in the same directory as the
-                    // target. The running executable can still be replaced because it was opened
-                    // with delete sharing.
-                    File.Replace(staged, app.Location, null);
+                    // target. The running executable cannot be removed, only renamed, so it is
+                    // moved to a backup file beside it, which the next update overwrites.
+                    File.Replace(staged, app.Location, app.Location + ".old");
                 } finally {
                     // Runs after success too, but by then Replace has moved the staged file away,
                     // so only a leftover from a failure or cancellation is deleted.

@@ -45,6 +45,9 @@ public sealed class UpdateTests
         Assert.Equal("1.0.1", release.version);
         OnlineUpdate.Install(program, release, CancellationToken.None, null);
         Assert.Equal(Package, File.ReadAllBytes(program.Location));
+        // Windows cannot remove a running executable, only rename it, so the old program must be
+        // moved aside rather than deleted.
+        Assert.True(File.Exists(program.Location + ".old"));
     }
 
     [Fact]
