@@ -136,7 +136,7 @@ internal sealed class TrendPanel {
             // A missing value ends the current figure, so the next reading starts a new one.
             if (value == null) { previousPoint = null; continue; }
             var point = new Point(
-              plot.Right - plot.Width * (end - sample.TimeUtc).TotalSeconds / (double)HistorySeconds,
+              plot.Right - plot.Width * (end - sample.TimeUtc).TotalSeconds / HistorySeconds,
               plot.Bottom - plot.Height * (value.Value - bottom) / (top - bottom));
 
             // A time gap over 2.5 s also breaks the line, even without a null sample. This way a
