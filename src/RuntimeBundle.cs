@@ -22,7 +22,7 @@ internal static class RuntimeBundle
         Directory.CreateDirectory(installation);
         // The lock file serializes concurrent launches so two processes never extract into the
         // same folder or run the driver installer at the same time.
-        using (var mutex = AcquireLock(installation))
+        using (var setupLock = AcquireLock(installation))
         {
             // Keying the folder on the module version id gives each build its own copy, so a
             // running older instance keeps its files while a newer build extracts alongside.

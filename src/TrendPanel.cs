@@ -46,7 +46,7 @@ internal sealed class TrendPanel {
     private static readonly Brush LabelBrush = new SolidColorBrush(Color.FromRgb(81, 97, 116));
     private static readonly Brush PlotBackground = new SolidColorBrush(Color.FromRgb(247, 249, 252));
     private static readonly Pen GridPen = new Pen(new SolidColorBrush(Color.FromRgb(224, 230, 238)), 1);
-    private static readonly Typeface Labels = new Typeface("Segoe UI, Microsoft YaHei UI");
+    private static readonly Typeface LabelTypeface = new Typeface("Segoe UI, Microsoft YaHei UI");
     private readonly List<Sample> history;
     private readonly string unit;
     private readonly double step, defaultBottom, minimumTop;
@@ -171,7 +171,7 @@ internal sealed class TrendPanel {
     /// </summary>
     private void DrawLabel(DrawingContext drawing, string label, double x, double y, double alignment = 0) {
       var text = new FormattedText(label, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-        Labels, 11, LabelBrush,
+        LabelTypeface, 11, LabelBrush,
         VisualTreeHelper.GetDpi(this).PixelsPerDip);
       drawing.DrawText(text, new Point(x - text.Width * alignment, y));
     }
