@@ -43,7 +43,7 @@ internal static class OnlineUpdate {
         return new JavaScriptSerializer().Deserialize<Release>(Resource(app, "Release"));
     }
     private static void Download(string file, Stream output, long limit,
-                                 System.Threading.CancellationToken token,
+                                 CancellationToken token,
                                  IProgress<long> progress) {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Root + file);
         // Redirects are refused, so the request only ever reaches the fixed root address and a 3xx
@@ -53,7 +53,7 @@ internal static class OnlineUpdate {
         request.CachePolicy = new System.Net.Cache.RequestCachePolicy
             (System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
         token.ThrowIfCancellationRequested();
-        using (System.Threading.CancellationTokenRegistration cleanup =
+        using (CancellationTokenRegistration cleanup =
                    token.Register(request.Abort)) {
         using (var response = (HttpWebResponse)request.GetResponse()) {
             using (Stream input = response.GetResponseStream()) {
@@ -86,7 +86,7 @@ internal static class OnlineUpdate {
         }
         }
     }
-    internal static Release Check(Assembly app, System.Threading.CancellationToken token) {
+    internal static Release Check(Assembly app, CancellationToken token) {
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         using (var buffer = new MemoryStream()) {
             Download("ccxtu-win-x64.json", buffer, 8192, token, null);
@@ -120,7 +120,7 @@ internal static class OnlineUpdate {
             return available > new Version(Installed(app).version) ? release : null;
         }
     }
-    internal static void Install(Assembly app, Release release, System.Threading.CancellationToken token,
+    internal static void Install(Assembly app, Release release, CancellationToken token,
                                  IProgress<long> progress) {
         // A machine-wide named mutex keeps two windows or instances from staging and replacing the
         // executable at once. WaitOne(0) fails immediately instead of queuing.
@@ -179,14 +179,14 @@ internal static class OnlineUpdate {
         Release available = null;
         var bar = (ProgressBar)dialog.FindName("DownloadProgress");
         var close = (Button)dialog.FindName("CloseUpdate");
-        System.Threading.CancellationTokenSource active = null;
+        CancellationTokenSource active = null;
         // Closing the dialog cancels any check or download in progress; later UI updates are then
         // skipped by the token checks.
         dialog.Closed += delegate { if (active != null) active.Cancel(); };
         Func<Task> checkOrInstall = async () => {
             // A second click or Loaded event is ignored while an operation is running.
             if (active != null) return;
-            active = new System.Threading.CancellationTokenSource();
+            active = new CancellationTokenSource();
             var token = active.Token;
             button.IsEnabled = false;
             bool restarting = false;
